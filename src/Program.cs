@@ -32,7 +32,6 @@ namespace belbeDor.Activation.Socket
 
                     builder.RunAsync(token);
 
-                    Application.SetHighDpiMode(HighDpiMode.SystemAware);
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
                     starter = new Starter();

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Microsoft.OpenApi.Models;
 using belbeDor.Activation.Socket.Common.Interfaces;
 using belbeDor.Activation.Socket.Common.Middlewares;
@@ -11,6 +10,7 @@ using belbeDor.Activation.Socket.Common.Repositories;
 using Serilog;
 using Serilog.Context;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
 
 namespace belbeDor.Activation.Socket
 {
@@ -37,10 +37,10 @@ namespace belbeDor.Activation.Socket
             });
             services.AddSingleton<ICardService, CardManager>();
             services.AddHealthChecks();
-            services.AddControllers()
-                .AddNewtonsoftJson(options =>
+            services.AddMvc()
+                .AddJsonOptions(options =>
                 {
-                    options.UseMemberCasing();
+                    options.SerializerSettings.ContractResolver = new DefaultContractResolver();
                     options.SerializerSettings.Converters.Add(new StringEnumConverter());
                 });
             services.AddSwaggerGen(c =>
@@ -50,7 +50,7 @@ namespace belbeDor.Activation.Socket
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
-        public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
+        public void Configure(IApplicationBuilder app, IHostingEnvironment env)
         {
             app.UseSwagger();
             app.UseCors("Cors");
@@ -71,15 +71,9 @@ namespace belbeDor.Activation.Socket
 
             app.UseHttpsRedirection();
 
-            app.UseRouting();
+            app.UseHealthChecks("/health");
 
-            app.UseAuthorization();
-
-            app.UseEndpoints(endpoints =>
-            {
-                endpoints.MapControllers();
-                endpoints.MapHealthChecks("/health");
-            });
+            app.UseMvc();
         }
     }
 }

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using belbeDor.Activation.Socket.Common.Exceptions;
 using belbeDor.Activation.Socket.Common.Interfaces;
@@ -17,10 +16,10 @@ namespace belbeDor.Activation.Socket.Controllers
     public class CardController : ControllerBase
     {
         private readonly ICardService cardService;
-        private readonly IWebHostEnvironment webHostEnvironment;
+        private readonly IHostingEnvironment webHostEnvironment;
         private readonly ILogger<CardController> logger;
 
-        public CardController(ICardService cardService, IWebHostEnvironment webHostEnvironment, ILogger<CardController> logger)
+        public CardController(ICardService cardService, IHostingEnvironment webHostEnvironment, ILogger<CardController> logger)
         {
             this.cardService = cardService;
             this.webHostEnvironment = webHostEnvironment;
