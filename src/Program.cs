@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Serilog;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace belbeDor.Activation.Socket
@@ -15,6 +16,8 @@ namespace belbeDor.Activation.Socket
         {
             // initiate our mutex
             var mutex = new Mutex(true, "Activation Socket...", out bool isNew);
+            // a copy started by "Restart Service" waits for the copy before it to let the mutex go
+            isNew = isNew || mutex.WaitOne(TimeSpan.FromSeconds(10));
             try
             {
                 // only run if the app is the only one
@@ -30,14 +33,23 @@ namespace belbeDor.Activation.Socket
 
                     var builder = CreateWebHostBuilder().Build();
 
-                    builder.RunAsync(token);
+                    var running = builder.RunAsync(token);
 
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
                     starter = new Starter();
                     starter.Hide();
                     starter.Visible = false;
+                    // a web host that cannot start (e.g. the port is in use) ends the program with its message
+                    running.ContinueWith(task =>
+                    {
+                        MessageBox.Show("Servis başlatılamadı: " + task.Exception.GetBaseException().Message);
+                        Application.Exit();
+                    }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
                     Application.Run(starter);
+                    // stop the web host before the mutex goes, so that a restarted copy finds the port free
+                    cts.Cancel();
+                    Task.WaitAny(running);
                     mutex.ReleaseMutex();
                 }
                 else
