@@ -63,7 +63,7 @@ namespace belbeDor.Activation.Socket.Controllers
                 }
                 else
                 {
-                    cardService.Clearbsc();
+                    cardService.ClearSelectedSlot();
                     var selectedSlotName = cardService.SetSelectedSlot(getCertificateRequest.Terminal);
                     var result = cardService.GetSelectedSlotCertificates();
                     var loginResult = cardService.SelectedSlotLogin(getCertificateRequest.PinCode);

@@ -6,7 +6,7 @@ namespace belbeDor.Activation.Socket.Common.Interfaces
     public interface ICardService
     {
         List<Slot> GetSlots();
-        void Clearbsc();
+        void ClearSelectedSlot();
         string SetSelectedSlot(string terminal);
         List<string> GetSelectedSlotCertificates();
         string SelectedSlotLogin(string pinCode);

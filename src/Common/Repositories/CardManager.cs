@@ -40,7 +40,7 @@ namespace belbeDor.Activation.Socket.Common.Repositories
                 .ToList();
         }
 
-        public void Clearbsc()
+        public void ClearSelectedSlot()
         {
             if (session != null)
             {
@@ -124,7 +124,7 @@ namespace belbeDor.Activation.Socket.Common.Repositories
 
         public void Dispose()
         {
-            Clearbsc();
+            ClearSelectedSlot();
             library?.Dispose();
         }
 
