@@ -29,11 +29,10 @@ namespace belbeDor.Activation.Socket
                    .MinimumLevel.Override("Microsoft.AspNetCore.Hosting.Diagnostics", Serilog.Events.LogEventLevel.Error)
                    .CreateLogger();
                     var cts = new CancellationTokenSource();
-                    var token = cts.Token;
 
-                    var builder = CreateWebHostBuilder().Build();
+                    var host = CreateWebHostBuilder().Build();
 
-                    var running = builder.RunAsync(token);
+                    var running = host.RunAsync(cts.Token);
 
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);

@@ -64,7 +64,7 @@ namespace belbeDor.Activation.Socket.Controllers
                 else
                 {
                     cardService.ClearSelectedSlot();
-                    var selectedSlotName = cardService.SetSelectedSlot(getCertificateRequest.Terminal);
+                    cardService.SetSelectedSlot(getCertificateRequest.Terminal);
                     var result = cardService.GetSelectedSlotCertificates();
                     var loginResult = cardService.SelectedSlotLogin(getCertificateRequest.PinCode);
                     if (loginResult == "success")
