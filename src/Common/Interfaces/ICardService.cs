@@ -7,7 +7,7 @@ namespace belbeDor.Activation.Socket.Common.Interfaces
     {
         List<Slot> GetSlots();
         void ClearSelectedSlot();
-        string SetSelectedSlot(string terminal);
+        void SetSelectedSlot(string terminal);
         List<string> GetSelectedSlotCertificates();
         string SelectedSlotLogin(string pinCode);
         void GetBaseSigner(string certificate);

@@ -56,13 +56,12 @@ namespace belbeDor.Activation.Socket.Common.Repositories
             selectedPfx = null;
         }
 
-        public string SetSelectedSlot(string terminal)
+        public void SetSelectedSlot(string terminal)
         {
             selectedPfx = null;
             var slot = Library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault(x => x.GetSlotInfo().SlotDescription == terminal)
                 ?? throw new BadRequestException("Kart okuyucu bulunamadı: " + terminal);
             session = slot.OpenSession(SessionType.ReadOnly);
-            return terminal;
         }
 
         public List<string> GetSelectedSlotCertificates()
